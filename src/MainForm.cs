@@ -1293,8 +1293,8 @@ namespace USBFATXFormatter
                 {
                     safeStream.Seek(((bufferDivided*DefaultBufferSize)), SeekOrigin.Begin);
                     safeStream.Write(new byte[clearHeader], 0, (int) clearHeader);
-                    safeStream.Seek(0, SeekOrigin.Begin);
                 }
+                safeStream.Seek(0, SeekOrigin.Begin);
 
                 byte[] newHeader = FATX.header;
 
