@@ -42,7 +42,7 @@ namespace USBFATXFormatter.Tests
                     new[] {"Unknown", "There is no information on this USB drive."}};
                 for (int index = 0; index < shown.Length; index++)
                 {
-                    program.Ui(() => program.Find<ComboBox>("comboBoxNames").SelectedIndex = index);
+                    program.Choose(index);
                     Assert.Equal("Compatability: " + shown[index][0], program.Text("labelCompatability"));
                     Assert.Equal(shown[index][1], program.Text("textBoxDeviceNotes"));
                 }
@@ -58,17 +58,13 @@ namespace USBFATXFormatter.Tests
                 program.Start();
                 Assert.Equal("Custom Header Detected: Yes", program.Text("labelCustom"));
                 program.Ui(() => program.Find<CheckBox>("checkBoxUseCustomHeader").Checked = true);
-                program.Click("buttonQuickFormat");
-                program.Answer("Yes");
-                program.Answer("OK");
+                program.Format("buttonQuickFormat");
                 byte[] drive = File.ReadAllBytes(flash);
                 Assert.Equal(new byte[] {0x46, 0x41, 0x54, 0x58, 0x0A, 0x0B, 0x55}, drive.Take(7));
-                program.Click("buttonFormat");
-                program.Answer("Yes");
-                program.Answer("OK");
+                program.Format("buttonFormat");
                 drive = File.ReadAllBytes(flash);
                 Assert.Equal(new byte[] {0x46, 0x41, 0x54, 0x58, 0x0A, 0x0B}, drive.Take(6));
-                Assert.All(drive.Skip(6), b => Assert.Equal(0, b));
+                Assert.True(drive.Skip(6).All(b => b == 0));
             }
         }
 
@@ -80,12 +76,8 @@ namespace USBFATXFormatter.Tests
                 program.AddDrive("Flash.usb", 4 << 20);
                 program.Start();
                 Assert.Equal("Buffer Size: 1048576 Bytes", program.Text("labelBufferSize"));
-                List<string> progress = new List<string>();
-                Label labelAmount = program.Find<Label>("labelAmount");
-                program.Ui(() => labelAmount.TextChanged += (sender, e) => progress.Add(labelAmount.Text));
-                program.Click("buttonFormat");
-                program.Answer("Yes");
-                program.Answer("OK");
+                List<string> progress = program.Texts("labelAmount");
+                program.Format("buttonFormat");
                 Assert.Equal(new[] {"Progress: 0% - 4 MB/0 Bytes", "Progress: 25% - 4 MB/1024 KB", "Progress: 50% - 4 MB/2 MB",
                     "Progress: 75% - 4 MB/3 MB", "Progress: Unknown"}, progress);
             }

@@ -39,7 +39,7 @@ namespace USBFATXFormatter.Tests
                 foreach (var choice in new[] {new {Index = 0, Label = "No Device Found", Enabled = false},
                     new {Index = 1, Label = "Unknown", Enabled = true}, new {Index = 2, Label = "USB Devices Only", Enabled = false}})
                 {
-                    program.Ui(() => program.Find<ComboBox>("comboBoxNames").SelectedIndex = choice.Index);
+                    program.Choose(choice.Index);
                     Assert.Equal("Compatability: " + choice.Label, program.Text("labelCompatability"));
                     Assert.Equal(choice.Enabled, program.Ui(() => program.Find<Button>("buttonFormat").Enabled));
                     Assert.Equal(choice.Enabled, program.Ui(() => program.Find<Button>("buttonQuickFormat").Enabled));

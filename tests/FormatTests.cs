@@ -23,12 +23,8 @@ namespace USBFATXFormatter.Tests
                 string flash = program.AddDrive("Flash.usb", 64 << 20, Filled(8192));
                 program.Start();
                 program.Ui(() => program.Find<ComboBox>("comboBoxClusterSize").SelectedIndex = 0);
-                List<string> progress = new List<string>();
-                Label labelAmount = program.Find<Label>("labelAmount");
-                program.Ui(() => labelAmount.TextChanged += (sender, e) => progress.Add(labelAmount.Text));
-                program.Click("buttonFormat");
-                program.Answer("Yes");
-                program.Answer("OK");
+                List<string> progress = program.Texts("labelAmount");
+                program.Format("buttonFormat");
                 Assert.Equal("Status: Format Completed! Waiting for user!", program.Text("labelStatus"));
                 Assert.Contains("Progress: 50% - 64 MB/32 MB", progress);
                 byte[] drive = File.ReadAllBytes(flash);
@@ -46,9 +42,7 @@ namespace USBFATXFormatter.Tests
             {
                 string flash = program.AddDrive("Flash.usb", 1 << 20, Filled(8192));
                 program.Start();
-                program.Click("buttonQuickFormat");
-                program.Answer("Yes");
-                program.Answer("OK");
+                program.Format("buttonQuickFormat");
                 byte[] drive = File.ReadAllBytes(flash);
                 Assert.Equal(FATX.setByteArray(FATX.ClusterSize.Cluster32KB), drive.Take(4096));
                 Assert.Equal(Filled(8192).Skip(4096), drive.Skip(4096).Take(4096));
@@ -60,20 +54,20 @@ namespace USBFATXFormatter.Tests
         {
             using (RunningProgram program = new RunningProgram(null))
             {
-                string[] drives = {program.AddDrive("A.usb", 1 << 20, Encoding.ASCII.GetBytes("\u00ebR\u0090NTFS    ")),
-                    program.AddDrive("B.usb", 1 << 20, Encoding.ASCII.GetBytes("\u00ebX\u0090MSDOS5.0")),
-                    program.AddDrive("C.usb", 1 << 20, Encoding.ASCII.GetBytes("\u00ebv\u0090EXFAT   "))};
+                byte[][] firstSectors = new[] {"NTFS    ", "MSDOS5.0", "EXFAT   "}
+                    .Select(name => new byte[] {0xEB, 0x52, 0x90}.Concat(Encoding.ASCII.GetBytes(name)).ToArray()).ToArray();
+                string[] drives = firstSectors.Select((sector, index) => program.AddDrive(index + ".usb", 1 << 20, sector)).ToArray();
                 program.Start();
                 for (int index = 0; index < drives.Length; index++)
                 {
-                    program.Ui(() => program.Find<ComboBox>("comboBoxNames").SelectedIndex = index);
+                    program.Choose(index);
                     program.Click(index == 0 ? "buttonFormat" : "buttonQuickFormat");
                     //Yes to the tutorial; Yes to a format would write the drive
                     program.Answer("Yes");
                     Form aboutHelp = program.Dialog();
                     Assert.IsType<AboutHelp>(aboutHelp);
                     aboutHelp.Invoke((MethodInvoker) aboutHelp.Close);
-                    Assert.Equal(0, File.ReadAllBytes(drives[index]).Skip(16).Count(b => b != 0));
+                    Assert.Equal(firstSectors[index], File.ReadAllBytes(drives[index]).Take(11));
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -102,9 +103,31 @@ namespace USBFATXFormatter.Tests
             return Ui(() => Find<Control>(name).Text);
         }
 
+        public void Choose(int drive)
+        {
+            Ui(() => Find<ComboBox>("comboBoxNames").SelectedIndex = drive);
+        }
+
+        //Every text that the control shows from now on
+        public List<string> Texts(string name)
+        {
+            List<string> texts = new List<string>();
+            Control control = Find<Control>(name);
+            Ui(() => control.TextChanged += (sender, e) => texts.Add(control.Text));
+            return texts;
+        }
+
         public void Click(string button)
         {
             Form.BeginInvoke((MethodInvoker) Find<Button>(button).PerformClick);
+        }
+
+        //Yes to the format, OK to its end
+        public void Format(string button)
+        {
+            Click(button);
+            Answer("Yes");
+            Answer("OK");
         }
 
         //The form that the program shows over the main window: a message box or AboutHelp
