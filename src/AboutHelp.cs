@@ -31,6 +31,7 @@ namespace USBFATXFormatter
             this.textBoxAboutHelp.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
             this.textBoxAboutHelp.Size = new System.Drawing.Size(510, 400);
             this.textBoxAboutHelp.TabIndex = 0;
+            this.textBoxAboutHelp.TabStop = false;
             this.textBoxAboutHelp.Text = string.Join("\r\n", new string[]
             {
                 "ABOUT",

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -15,10 +14,10 @@ namespace USBFATXFormatter.Tests
                 program.Start();
                 program.Click("buttonAboutHelp");
                 Form aboutHelp = program.Dialog();
-                string text = (string) aboutHelp.Invoke((System.Func<string>) (() => aboutHelp.Controls[0].Text));
+                string text = program.Ui(() => aboutHelp.Controls[0].Text);
                 Assert.Contains("Created by TalsaVik (www.formatter-home.example)", text);
                 Assert.Contains("select disk N", text);
-                aboutHelp.Invoke((MethodInvoker) aboutHelp.Close);
+                program.Ui(aboutHelp.Close);
                 program.AddDrive("B Flash.usb", 1 << 20);
                 RunningProgram.WaitFor(() => program.Ui(() => program.Find<ComboBox>("comboBoxNames").Items.Count == 2));
             }

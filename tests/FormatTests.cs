@@ -66,7 +66,7 @@ namespace USBFATXFormatter.Tests
                     program.Answer("Yes");
                     Form aboutHelp = program.Dialog();
                     Assert.IsType<AboutHelp>(aboutHelp);
-                    aboutHelp.Invoke((MethodInvoker) aboutHelp.Close);
+                    program.Ui(aboutHelp.Close);
                     Assert.Equal(firstSectors[index], File.ReadAllBytes(drives[index]).Take(11));
                 }
             }
