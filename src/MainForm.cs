@@ -1032,7 +1032,7 @@ namespace USBFATXFormatter
             timerRefresh.Enabled = true;
             labelAmount.Text = "Progress: Unknown";
 
-            if (FormatSuccess)
+            if (FormatSuccess && e.Error == null)
             {
                 labelStatus.Text = "Status: Format Completed! Waiting for user!";
                 new Thread(delegate()
@@ -1433,7 +1433,22 @@ namespace USBFATXFormatter
                     LabelThreadCancel = true;
                     labelStatus.Text = "Status: Formatting, please wait!";
                     DisableAll();
-                    PerformQuickFormat();
+                    try
+                    {
+                        PerformQuickFormat();
+                    }
+                    catch
+                    {
+                        EnableAll();
+                        timerRefresh.Enabled = true;
+                        labelStatus.Text = "Status: Format Failed! Waiting for user!";
+                        MessageBox.Show(this,
+                            comboBoxNames.Text +
+                            " could not be formatted! The device was possibly unplugged during the format!",
+                            "USB FATX Formatter by TalsaVik",
+                            MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        FadeInFromHalf.Enabled = true;
+                    }
                 }
             }
             else

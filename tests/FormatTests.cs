@@ -35,6 +35,25 @@ namespace USBFATXFormatter.Tests
             }
         }
 
+        [Theory]
+        [InlineData("buttonFormat")]
+        [InlineData("buttonQuickFormat")]
+        public void AFormatOfADriveUnpluggedAtTheQuestionSaysItFailed(string button)
+        {
+            using (RunningProgram program = new RunningProgram(null))
+            {
+                string flash = program.AddDrive("Flash.usb", 1 << 20);
+                program.Start();
+                program.Click(button);
+                program.Dialog();
+                File.Delete(flash);
+                program.Answer("Yes");
+                program.Dialog();
+                Assert.Equal("Status: Format Failed! Waiting for user!", program.Text("labelStatus"));
+                program.Answer("OK");
+            }
+        }
+
         [Fact]
         public void QuickFormatWritesOnlyTheHeader()
         {
