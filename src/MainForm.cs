@@ -1437,17 +1437,9 @@ namespace USBFATXFormatter
                     {
                         PerformQuickFormat();
                     }
-                    catch
+                    catch (Exception error)
                     {
-                        EnableAll();
-                        timerRefresh.Enabled = true;
-                        labelStatus.Text = "Status: Format Failed! Waiting for user!";
-                        MessageBox.Show(this,
-                            comboBoxNames.Text +
-                            " could not be formatted! The device was possibly unplugged during the format!",
-                            "USB FATX Formatter by TalsaVik",
-                            MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                        FadeInFromHalf.Enabled = true;
+                        backgroundWorkerIO_RunWorkerCompleted(this, new RunWorkerCompletedEventArgs(null, error, false));
                     }
                 }
             }
