@@ -1010,13 +1010,13 @@ namespace USBFATXFormatter
             {
                 progressBarMain.Value = e.ProgressPercentage;
 
-                string percentage = String.Format("{0:0%}", (double) e.ProgressPercentage/(double) progressBarMain.Maximum);
+                string percentage = String.Format("{0:0%}", (double) e.ProgressPercentage/progressBarMain.Maximum);
                 labelAmount.Text = "Progress: " + percentage + " - " + FormatBytes(totalProgress) + "/" +
                                    FormatBytes(progressCount*DefaultBufferSize);
             }
             else
             {
-                string percentage = String.Format("{0:0%}", (double) e.ProgressPercentage/(double) progressBarMain.Maximum);
+                string percentage = String.Format("{0:0%}", (double) e.ProgressPercentage/progressBarMain.Maximum);
                 labelAmount.Text = "Progress: " + percentage + " - " + FormatBytes(totalProgress) + "/" +
                                    FormatBytes(progressCount*DefaultBufferSize);
             }
@@ -1050,7 +1050,7 @@ namespace USBFATXFormatter
                             labelStatus.Text = "Status: Waiting for user!";
                         }
                     }
-                }) {}.Start();
+                }).Start();
                 try
                 {
                     progressBarMain.Value = 0;
@@ -1078,7 +1078,7 @@ namespace USBFATXFormatter
                             labelStatus.Text = "Status: Waiting for user!";
                         }
                     }
-                }) {}.Start();
+                }).Start();
                 try
                 {
                     progressBarMain.Value = 0;
@@ -1158,7 +1158,7 @@ namespace USBFATXFormatter
         {
             if (!FadeOutToHalf.Enabled)
             {
-                if (Opacity.Equals(1.0).Equals(false))
+                if (!(Opacity.Equals(1.0)))
                 {
                     Opacity += .01F;
                 }
@@ -1227,10 +1227,9 @@ namespace USBFATXFormatter
 
         private void backgroundWorkerRefresh_DoWork(object sender, DoWorkEventArgs e)
         {
-            DiskDrive[] dTmp = DiskDrives.DiskDrives.GetDiskDrives();
-            DiskDrive[] dTmp2 = dDriveArray;
+            DiskDrive[] drives = DiskDrives.DiskDrives.GetDiskDrives();
 
-            if (!(dTmp.SequenceEqual(dTmp2)))
+            if (!(drives.SequenceEqual(dDriveArray)))
             {
                 ListAllDrives();
             }
@@ -1251,7 +1250,7 @@ namespace USBFATXFormatter
             if (IsSelectedItemDriveUSB(false))
             {
                 //Retrieved from selected drive
-                long bufferDivided = (long) IO.DriveTotalBytes(dDriveArray[driveIndex].deviceID);
+                long bufferDivided = IO.DriveTotalBytes(dDriveArray[driveIndex].deviceID);
 
                 totalProgress = bufferDivided;
                 bufferDivided /= DefaultBufferSize;
@@ -1269,8 +1268,7 @@ namespace USBFATXFormatter
                 while (I != bufferDivided)
                 {
                     //Overwrites the drive with zeroes
-                    long val1 = ((((long) I*(long) DefaultBufferSize)/(long) 512)*(long) 100/maxValue);
-                    int progressPercentage = ((int) val1);
+                    int progressPercentage = (int) ((long) I*DefaultBufferSize/512*100/maxValue);
                     backgroundWorkerIO.ReportProgress(progressPercentage);
 
                     try
@@ -1415,7 +1413,7 @@ namespace USBFATXFormatter
                         labelStatus.Text = "Status: Waiting for user!";
                     }
                 }
-            }) {}.Start();
+            }).Start();
             MessageBox.Show(this, comboBoxNames.Text + " has been formatted as FATX!", "USB FATX Formatter by TalsaVik");
             FadeInFromHalf.Enabled = true;
         }
