@@ -409,7 +409,7 @@ namespace USBFATXFormatter
             this.PerformLayout();
         }
 
-        private int DefaultBufferSize = 16777216;
+        private int BufferSize = 16777216;
 
         private long progressCount = 0;
         private long totalProgress = 0;
@@ -818,8 +818,8 @@ namespace USBFATXFormatter
                 usbItemArray = Config.Config.GetCompatibilityList();
                 if (Config.Config.CustomBufferSizeExists())
                 {
-                    DefaultBufferSize = Config.Config.GetCustomBufferSize();
-                    labelBufferSize.Text = "Buffer Size: " + DefaultBufferSize + " Bytes";
+                    BufferSize = Config.Config.GetCustomBufferSize();
+                    labelBufferSize.Text = "Buffer Size: " + BufferSize + " Bytes";
                 }
                 else
                 {
@@ -1012,13 +1012,13 @@ namespace USBFATXFormatter
 
                 string percentage = String.Format("{0:0%}", (double) e.ProgressPercentage/progressBarMain.Maximum);
                 labelAmount.Text = "Progress: " + percentage + " - " + FormatBytes(totalProgress) + "/" +
-                                   FormatBytes(progressCount*DefaultBufferSize);
+                                   FormatBytes(progressCount*BufferSize);
             }
             else
             {
                 string percentage = String.Format("{0:0%}", (double) e.ProgressPercentage/progressBarMain.Maximum);
                 labelAmount.Text = "Progress: " + percentage + " - " + FormatBytes(totalProgress) + "/" +
-                                   FormatBytes(progressCount*DefaultBufferSize);
+                                   FormatBytes(progressCount*BufferSize);
             }
 
             progressCount++;
@@ -1253,27 +1253,27 @@ namespace USBFATXFormatter
                 long bufferDivided = IO.DriveTotalBytes(dDriveArray[driveIndex].deviceID);
 
                 totalProgress = bufferDivided;
-                bufferDivided /= DefaultBufferSize;
+                bufferDivided /= BufferSize;
 
                 //Retrieved from selected drive
                 SafeFileHandle driveHandle = IO.CreateFile(dDriveArray[driveIndex].deviceID, FileAccess.Write,
                     FileShare.ReadWrite, 0, FileMode.Open, FileAttributes.Normal, IntPtr.Zero);
 
                 BufferedStream safeStream = new BufferedStream(new FileStream(driveHandle, FileAccess.ReadWrite),
-                    DefaultBufferSize);
-                byte[] buffer = new byte[DefaultBufferSize];
+                    BufferSize);
+                byte[] buffer = new byte[BufferSize];
 
-                long maxValue = (bufferDivided*DefaultBufferSize/512);
+                long maxValue = (bufferDivided*BufferSize/512);
                 int I = 0;
                 while (I != bufferDivided)
                 {
                     //Overwrites the drive with zeroes
-                    int progressPercentage = (int) ((long) I*DefaultBufferSize/512*100/maxValue);
+                    int progressPercentage = (int) ((long) I*BufferSize/512*100/maxValue);
                     backgroundWorkerIO.ReportProgress(progressPercentage);
 
                     try
                     {
-                        safeStream.Write(buffer, 0, DefaultBufferSize);
+                        safeStream.Write(buffer, 0, BufferSize);
                     }
                     catch
                     {
@@ -1285,11 +1285,11 @@ namespace USBFATXFormatter
                 }
 
                 //Retrieved from selected drive
-                long clearHeader = IO.DriveTotalBytes(dDriveArray[driveIndex].deviceID) - (bufferDivided*DefaultBufferSize);
+                long clearHeader = IO.DriveTotalBytes(dDriveArray[driveIndex].deviceID) - (bufferDivided*BufferSize);
 
                 if (clearHeader != 0)
                 {
-                    safeStream.Seek(((bufferDivided*DefaultBufferSize)), SeekOrigin.Begin);
+                    safeStream.Seek(((bufferDivided*BufferSize)), SeekOrigin.Begin);
                     safeStream.Write(new byte[clearHeader], 0, (int) clearHeader);
                 }
                 safeStream.Seek(0, SeekOrigin.Begin);
